@@ -28,5 +28,44 @@ namespace Siemens.Welrator.Lang.MC7Codegenerator.Interop
 		{
 			m_unmanagedPtr.Dispose();
 		}
+
+		public void BeginInstruction(int uid, PlusOperator plusOperator, PlusCondition condition, bool condFlag, bool enoFlag, bool stwFlag, bool writeFlag, bool noIntFlag, bool negatedFlag)
+		{
+			NativeApi.LanguageLevelDetector.LanguageLevelDetectorUmBeginInstruction(m_unmanagedPtr, plusOperator);
+		}
+
+		public void AddType(PlusType type)
+		{
+		}
+
+		public void AddDirectNative(int uid, Scope scope, Location location, uint nr)
+		{
+		}
+
+		public void AddDirectArea(int uid, Area area, uint offset)
+		{
+		}
+
+		public void AddDirectDB(int uid, Area area, int dbNr, uint offset)
+		{
+		}
+
+		public void AddImmediate(int uid, PlusType type, ulong constant)
+		{
+		}
+
+		public void AddImmediateLong(int uid, PlusType type, byte[] bytes)
+		{
+		}
+
+		public void AddIndirect(int uid, bool typeSafeFlag, bool grantedFlag, Scope ptrScope, uint ptrNr, uint offset)
+		{
+		}
+
+		public void AddIndirect(int uid, bool typeSafeFlag, bool grantedFlag, Scope ptrScope, uint ptrNr, Scope slotScope, Location slotLocation, uint slotNr)
+		{
+		}
+
+		public int HighestLanguageLevel => NativeApi.LanguageLevelDetector.LanguageLevelDetectorUmGetHighestLanguageLevel(m_unmanagedPtr);
 	}
 }
