@@ -34,7 +34,21 @@
  *     9 TIS hint: address, t, r                     10 TIS sequence: first, last
  *    11 boolean attribute: id                       12 int attribute: id, value
  *    13 byte array attribute: id, length, bytes     14 array element count: sac, count
+ *
+ * Keys, tags, MAC and CSI, with OpenSSL's libcrypto doing the cryptography:
+ * - KeyKeeperAddKey copies the key into a new key instance; an empty key gives none (null).
+ *   KeyKeeperGenKey makes a new key: HMAC-SHA-256 of the seed under the given key.
+ * - A tag is 16 bytes: CreateCsiTagUm copies the given ones (null for any other length),
+ *   CreateCsiDefaultTagUm gives 16 zero bytes, CreateCsiRandomTagUm 16 random bytes.
+ * - MacCalculatorCalculate sends the first 16 bytes of HMAC-SHA-256 over the data, keyed with
+ *   the SHA-256 of the public key's bytes followed by the target key's bytes.
+ * - CsiEncoder: AES-128-CBC with PKCS#7 padding; the key is the first 16 bytes of that same
+ *   SHA-256, the IV the tag's 16 bytes, both copied when the encoder is created.
+ *   CsiEncoderUmEncrypt sends the whole blocks so far, CsiEncoderUmFinalize the rest.
  */
+#include <openssl/evp.h>
+#include <openssl/hmac.h>
+#include <openssl/rand.h>
 #include <stdatomic.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -474,4 +488,134 @@ void ArrayLengthExchangerUmAddArrayElementCount(Exchanger *exchanger, uint32_t s
     Buffer *record = Record(exchanger, 14);
     AppendUInt32(record, sac);
     AppendUInt32(record, (uint32_t)arrayElementCount);
+}
+
+/* Keys */
+
+typedef struct
+{
+    Instance base;
+    size_t length;
+    uint8_t bytes[];
+} Key;
+
+static Key *NewKey(const uint8_t *bytes, size_t length)
+{
+    Key *key = NewInstance(sizeof(Key) + length, FreeInstance);
+    key->length = length;
+    memcpy(key->bytes, bytes, length);
+    return key;
+}
+
+void *KeyKeeperAddKey(const uint8_t *key, uint32_t keyLen)
+{
+    return keyLen == 0 ? NULL : NewKey(key, keyLen);
+}
+
+void *KeyKeeperGenKey(const uint8_t *seed, uint32_t seedLen, Key *keyInstance)
+{
+    uint8_t generated[32];
+    HMAC(EVP_sha256(), keyInstance->bytes, (int)keyInstance->length, seed, seedLen, generated, NULL);
+    return NewKey(generated, sizeof generated);
+}
+
+/* The SHA-256 of the public key's bytes followed by the target key's bytes. */
+static void DeriveKey(const Key *publicId, const Key *targetId, uint8_t derived[32])
+{
+    EVP_MD_CTX *context = EVP_MD_CTX_new();
+    EVP_DigestInit_ex(context, EVP_sha256(), NULL);
+    EVP_DigestUpdate(context, publicId->bytes, publicId->length);
+    EVP_DigestUpdate(context, targetId->bytes, targetId->length);
+    EVP_DigestFinal_ex(context, derived, NULL);
+    EVP_MD_CTX_free(context);
+}
+
+/* Tags */
+
+typedef struct
+{
+    Instance base;
+    uint8_t bytes[16];
+} Tag;
+
+void *CreateCsiTagUm(const uint8_t *tag, uint32_t tagLen)
+{
+    if (tagLen != 16)
+    {
+        return NULL;
+    }
+    Tag *created = NewInstance(sizeof(Tag), FreeInstance);
+    memcpy(created->bytes, tag, 16);
+    return created;
+}
+
+void *CreateCsiDefaultTagUm(void)
+{
+    return NewInstance(sizeof(Tag), FreeInstance);
+}
+
+void *CreateCsiRandomTagUm(void)
+{
+    Tag *created = NewInstance(sizeof(Tag), FreeInstance);
+    RAND_bytes(created->bytes, 16);
+    return created;
+}
+
+void *TagUmGetBytes(Tag *tag, GetByteCallback callback)
+{
+    Send(tag->bytes, 16, callback);
+    return NULL;
+}
+
+/* MacCalculator */
+
+void *MacCalculatorCalculate(Key *publicId, Key *targetId, const uint8_t *ptr, uint32_t count, GetByteCallback writeByteCallback)
+{
+    uint8_t key[32];
+    uint8_t mac[32];
+    DeriveKey(publicId, targetId, key);
+    HMAC(EVP_sha256(), key, sizeof key, ptr, count, mac, NULL);
+    Send(mac, 16, writeByteCallback);
+    return NULL;
+}
+
+/* CsiEncoder */
+
+typedef struct
+{
+    Instance base;
+    EVP_CIPHER_CTX *context;
+} CsiEncoder;
+
+static void ReleaseCsiEncoder(Instance *self)
+{
+    EVP_CIPHER_CTX_free(((CsiEncoder *)self)->context);
+    free(self);
+}
+
+void *CreateCsiEncoderUm(Key *publicId, Key *targetId, Tag *tag)
+{
+    uint8_t key[32];
+    CsiEncoder *encoder = NewInstance(sizeof(CsiEncoder), ReleaseCsiEncoder);
+    DeriveKey(publicId, targetId, key);
+    encoder->context = EVP_CIPHER_CTX_new();
+    EVP_EncryptInit_ex(encoder->context, EVP_aes_128_cbc(), NULL, key, tag->bytes);
+    return encoder;
+}
+
+void CsiEncoderUmEncrypt(CsiEncoder *encoder, const uint8_t *ptr, uint32_t count, GetByteCallback writeByteCallback)
+{
+    uint8_t *encrypted = malloc((size_t)count + 16);
+    int length = 0;
+    EVP_EncryptUpdate(encoder->context, encrypted, &length, ptr, (int)count);
+    Send(encrypted, (size_t)length, writeByteCallback);
+    free(encrypted);
+}
+
+void CsiEncoderUmFinalize(CsiEncoder *encoder, GetByteCallback writeByteCallback)
+{
+    uint8_t encrypted[16];
+    int length = 0;
+    EVP_EncryptFinal_ex(encoder->context, encrypted, &length);
+    Send(encrypted, (size_t)length, writeByteCallback);
 }
