@@ -4,8 +4,8 @@
  * replacement in C has the entry points that NativeApi declares and does their work in the
  * plain formats below. stubs/Stubs.targets builds it beside the programs that load part 001.
  *
- * Instances: every handle handed out points to a struct that starts with its release function,
- * which ReleaseInstance calls. The exchangers of an OptimizationInfo hold a reference to it, so
+ * Instances (Instance.h): every handle handed out starts with its release function, which
+ * ReleaseInstance calls. The exchangers of an OptimizationInfo hold a reference to it, so
  * the info and its exchangers may be released in any order.
  *
  * Byte formats: numbers are little-endian; an enum or a bool takes one byte, an int or a uint
@@ -54,14 +54,10 @@
 #include <stdlib.h>
 #include <string.h>
 
+#include "Instance.h"
 #include "OperatorLevels.h"
 
 typedef void (*GetByteCallback)(uint8_t value);
-
-typedef struct Instance
-{
-    void (*release)(struct Instance *self);
-} Instance;
 
 typedef struct
 {
@@ -69,26 +65,6 @@ typedef struct
     size_t length;
     size_t capacity;
 } Buffer;
-
-static void *NewInstance(size_t size, void (*release)(Instance *self))
-{
-    Instance *instance = calloc(1, size);
-    instance->release = release;
-    return instance;
-}
-
-static void FreeInstance(Instance *self)
-{
-    free(self);
-}
-
-void ReleaseInstance(Instance *instance)
-{
-    if (instance != NULL)
-    {
-        instance->release(instance);
-    }
-}
 
 static void Append(Buffer *buffer, const void *bytes, size_t length)
 {
