@@ -240,8 +240,12 @@ static int CheckLanguageLevel(Optimizer *optimizer, InstructionsSink *sink)
     for (size_t i = 0; i < sink->count; i++)
     {
         const int32_t *fields = sink->entries[i].fields;
+        if (sink->entries[i].kind != Begin)
+        {
+            continue;
+        }
         int32_t level = OperatorLevel(fields[1]);
-        if (sink->entries[i].kind == Begin && (int64_t)level > (int64_t)optimizer->languageLevel)
+        if ((int64_t)level > (int64_t)optimizer->languageLevel)
         {
             char uid[16];
             char levelText[16];
