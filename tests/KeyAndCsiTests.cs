@@ -74,6 +74,9 @@ namespace Siemens.Welrator.Lang.Tests
             stream.Write(plain, 35, 5);
             Assert.Equal(mac, stream.GetMac());
             stream.Dispose();
+            stream.Dispose();
+            stream.Flush();
+            Assert.Equal(mac, stream.GetMac());
 
             using var aes = Aes.Create();
             aes.Key = DerivedKey(s_Seed).Take(16).ToArray();

@@ -14,6 +14,8 @@ namespace Siemens.Welrator.Lang.MC7Codegenerator.Interop
 		private readonly InstancePointer m_Tag;
 		private readonly InstancePointer m_Encoder;
 		private bool m_Finalized;
+		// The tag's bytes, kept by Dispose before it releases the tag; set only once disposed.
+		private byte[] m_Mac;
 
 		public CsiStreamImpl(Stream dataOutput, InstancePointer publicId, InstancePointer targetId, int csiMode, byte[] mac)
 		{
@@ -73,8 +75,9 @@ namespace Siemens.Welrator.Lang.MC7Codegenerator.Interop
 		public override void Flush()
 		{
 			// Finalization is gated so that a caller's Flush, for example from a wrapping writer,
-			// cannot end the native stream early; only Dispose sets the flag.
-			if (m_Finalized)
+			// cannot end the native stream early; only Dispose sets the flag, and only its own call
+			// finalizes, before the encoder is released.
+			if (m_Finalized && m_Mac == null)
 			{
 				NativeApi.CsiEncoder.CsiEncoderUmFinalize(m_Encoder, WriteOutput);
 			}
@@ -130,10 +133,15 @@ namespace Siemens.Welrator.Lang.MC7Codegenerator.Interop
 
 		/// <summary>
 		/// Bytes of the tag chosen in the constructor; reading them before Dispose may not reflect
-		/// data still to be finalized.
+		/// data still to be finalized. After Dispose they are the bytes kept at release.
 		/// </summary>
 		public override byte[] GetMac()
 		{
+			if (m_Mac != null)
+			{
+				return (byte[])m_Mac.Clone();
+			}
+
 			using (var memory = new MemoryStream())
 			{
 				NativeApi.Tag.TagUmGetBytes(m_Tag, (byte value) => memory.WriteByte(value));
@@ -147,15 +155,16 @@ namespace Siemens.Welrator.Lang.MC7Codegenerator.Interop
 		{
 			base.Dispose(disposing);
 
-			if (!disposing)
+			if (!disposing || m_Mac != null)
 			{
 				return;
 			}
 
-			// Order matters: the flag must be set before Flush so finalization runs, and the
-			// encoder must finish while the tag is still alive.
+			// Order matters: the flag must be set before Flush so finalization runs, the encoder
+			// must finish while the tag is still alive, and the tag's bytes are kept before its release.
 			m_Finalized = true;
 			Flush();
+			m_Mac = GetMac();
 			m_Tag.Dispose();
 			m_Encoder.Dispose();
 		}
