@@ -65,7 +65,6 @@ namespace Siemens.Welrator.Lang.PlusOptimizer.Interop
             // Dyn range and instruction settings are pushed before every run, so values changed
             // between runs still take effect.
             SetComboProperties();
-            var optEnabled = GetOptimizationEnabledLookUp(optimizations);
             NativeApi.PlusOptimizer.MC7PlusOptimizerOptimize(m_InstancePtr,
                 m_InstructionsSink.Value.InstancePointer,
                 GetOptimizationEnabledLookUp(optimizations),
@@ -175,11 +174,11 @@ namespace Siemens.Welrator.Lang.PlusOptimizer.Interop
             // Native code expects null terminated ASCII text; any character outside ASCII becomes
             // '?'.
             var nameBytesNullTerminated = Encoding.ASCII.GetBytes(name + "\0");
-            var valueBytesNumllTerminated = Encoding.ASCII.GetBytes(value + "\0");
+            var valueBytesNullTerminated = Encoding.ASCII.GetBytes(value + "\0");
             unsafe
             {
                 fixed (byte* name_native = nameBytesNullTerminated)
-                fixed (byte* val_native = valueBytesNumllTerminated)
+                fixed (byte* val_native = valueBytesNullTerminated)
                 {
                     ret = NativeApi.PlusOptimizer.MC7PlusOptimizerSetProperty(
                      m_InstancePtr, new IntPtr(name_native), new IntPtr(val_native)
