@@ -5,7 +5,7 @@ using Siemens.Welrator.Lang.CodeGenPlus.DOLExternal.MC7plus;
 namespace Siemens.Welrator.Lang.PlusOptimizer.Interop
 {
     /// <summary>
-    /// Declared here but not used by the shown interop calls.
+    /// Declared here but not used by the interop calls below.
     /// </summary>
     internal delegate void GetByteCallback(byte value);
 

@@ -25,9 +25,9 @@ namespace Siemens.Welrator.Lang.PlusOptimizer.Interop
             {
                 // The field is cleared before throwing so the same error is not thrown again by a
                 // later check.
-                var pinnedException = m_Exception;
+                var exception = m_Exception;
                 m_Exception = null;
-                throw pinnedException;
+                throw exception;
             }
         }
 

@@ -14,8 +14,8 @@ namespace Siemens.Welrator.Lang.CodeGenPlus.DOL.MC7plus
 		/// </summary>
 		public IOptimizationInfo CreateOptimizationInfo(byte v1, byte v2, byte v3, byte v4)
 		{
-			var o = NativeApi.OptimizationInfo.CreateOptimizationInfoUm(v1, v2, v3, v4);
-			return new OptimizationInfo(new InstancePointer(o));
+			var ptr = NativeApi.OptimizationInfo.CreateOptimizationInfoUm(v1, v2, v3, v4);
+			return new OptimizationInfo(new InstancePointer(ptr));
 		}
 
 		/// <summary>
